@@ -106,10 +106,10 @@ public class ActionServerBot {
     /// non-numeric tick line makes Int64.Parse throw.
     /// </summary>
     public void LoadAllDataPackets() {
-        // The side's entry is added before the file is read. If reading throws, a later call finds
-        // an empty or partly filled list and does not retry.
+        // The side's entry is added only once the file is read whole. If reading throws, a later
+        // call reads the file again.
         if (!ms_allOriginalDataPackets.ContainsKey(m_eSide)) {
-            ms_allOriginalDataPackets.Add(m_eSide, new LinkedList<SDataPacket>());
+            LinkedList<SDataPacket> dataPackets = new LinkedList<SDataPacket>();
 
             StreamReader sr = new StreamReader(GetLogFileName());
             while (!sr.EndOfStream) {
@@ -120,9 +120,11 @@ public class ActionServerBot {
                 // Read received line:
                 string strLine = sr.ReadLine();
 
-                ms_allOriginalDataPackets[m_eSide].AddLast( new SDataPacket(nTicksSinceStart, strLine) );
+                dataPackets.AddLast( new SDataPacket(nTicksSinceStart, strLine) );
             }
             sr.Close();
+
+            ms_allOriginalDataPackets.Add(m_eSide, dataPackets);
         }
 
         m_allDataPackets.Clear();
@@ -166,11 +168,9 @@ public class ActionServerBot {
         }
         while (actionServerInfo == null);
 
-        // The count starts at 0 and the test is <=, so this allows NumberOfConnectionAttempts + 1
-        // tries.
-        int nAttempt  = 0;
+        int nAttempt  = 1;
         while (nAttempt <= Global.Consts.ActionServer.NumberOfConnectionAttempts && m_eState == EState.Connecting) {
-            string strServerIP = "192.168.43.50";	//	Change this line to the local server IP (for testing).
+            string strServerIP = Global.Consts.ActionServer.IP;	//	The action server's address for testing is a setting in Global.Consts.
 
             m_tcpClient = TryConnectingToServer(strServerIP);
 

@@ -1,0 +1,5 @@
+public enum ESide {
+    Undefined,
+    Order,
+    Chaos
+}

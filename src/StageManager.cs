@@ -1,0 +1,3 @@
+public class StageManager {
+    public Stage StageCurrent = null;
+}
