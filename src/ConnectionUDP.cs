@@ -30,8 +30,12 @@ public class ConnectionUDP : Connection {
         return "ConnectionUDP#" + UniqueConnectionID;
     }
 
+    /// <summary>
+    /// Queues the line; later lines go to where it came from, as a peer that reconnected has a new port.
+    /// </summary>
     public void Received(MessageUDP messageUdp, IPEndPoint endPoint) {
         lock (m_lockConnection) {
+            m_endPoint = endPoint;
             m_receivedLines.Enqueue(messageUdp.Line);
         }
     }

@@ -57,10 +57,12 @@ public class GameTests {
                 Func<bool> receivedAll = () => {
                     string strData = game.ActionServer.GetReceivedData();
                     strReceived += (strReceived.Length > 0 && strData.Length > 0 ? NetworkManager.COMMAND_SEPARATOR : "") + strData;
-                    return game.ActionServerBot.State == ActionServerBot.EState.Finished && strReceived.Split('\n').Length >= lines.Length;
+                    return game.ActionServerBot.State == ActionServerBot.EState.Finished &&
+                           strReceived.Split(new[] { NetworkManager.COMMAND_SEPARATOR }, StringSplitOptions.None).Length >= lines.Length;
                 };
                 Assert.True(Frames(receivedAll));
-                Frames(() => receivedAll() && false, 0.3);
+                // Nothing more, nothing twice.
+                Frames(() => { receivedAll(); return false; }, 0.3);
                 Assert.Equal(string.Join(NetworkManager.COMMAND_SEPARATOR, lines), strReceived);
                 StopClient(game);
             }

@@ -175,13 +175,14 @@ namespace UnityEngine {
         public static void Frame() {
             Time.timeSinceLevelLoad = (float)ms_levelClock.Elapsed.TotalSeconds;
             List<Component> components = AllComponents();
-            foreach (MonoBehaviour behaviour in components.FindAll(c => c is MonoBehaviour)) {
+            List<Component> behaviours = components.FindAll(c => c is MonoBehaviour);
+            foreach (MonoBehaviour behaviour in behaviours) {
                 if (!behaviour.m_bStarted) {
                     behaviour.m_bStarted = true;
                     Call(behaviour, "Start");
                 }
             }
-            foreach (MonoBehaviour behaviour in components.FindAll(c => c is MonoBehaviour)) {
+            foreach (MonoBehaviour behaviour in behaviours) {
                 foreach (Coroutine coroutine in behaviour.m_coroutines.ToArray()) {
                     if (!coroutine.Step()) {
                         behaviour.m_coroutines.Remove(coroutine);
