@@ -112,17 +112,22 @@ public class ActionServerBot {
             LinkedList<SDataPacket> dataPackets = new LinkedList<SDataPacket>();
 
             StreamReader sr = new StreamReader(GetLogFileName());
-            while (!sr.EndOfStream) {
-                // Read SERVER time:
-                string ticksLine = sr.ReadLine();
-                long nTicksSinceStart = Int64.Parse(ticksLine);
+            try {
+                while (!sr.EndOfStream) {
+                    // Read SERVER time:
+                    string ticksLine = sr.ReadLine();
+                    long nTicksSinceStart = Int64.Parse(ticksLine);
 
-                // Read received line:
-                string strLine = sr.ReadLine();
+                    // Read received line:
+                    string strLine = sr.ReadLine();
 
-                dataPackets.AddLast( new SDataPacket(nTicksSinceStart, strLine) );
+                    dataPackets.AddLast( new SDataPacket(nTicksSinceStart, strLine) );
+                }
             }
-            sr.Close();
+            finally {
+                // Closed even when a bad tick line throws.
+                sr.Close();
+            }
 
             ms_allOriginalDataPackets.Add(m_eSide, dataPackets);
         }
@@ -383,7 +388,10 @@ public class ActionServerBot {
 			var action = InitializeActionServer();
 			do {
 				if (StopCommunications) {
-					((NetworkStream)m_tcpClient.GetStream()).Close();
+					// A dropped connection has no stream to close; Close below releases the socket.
+					if (m_tcpClient.Connected) {
+						((NetworkStream)m_tcpClient.GetStream()).Close();
+					}
 					m_tcpClient.Close();
 					m_tcpClient        = null;
 
@@ -410,7 +418,9 @@ public class ActionServerBot {
                 }
 
                 if (StopCommunications) {
-                    ((NetworkStream)m_tcpClient.GetStream()).Close();
+                    if (m_tcpClient.Connected) {
+                        ((NetworkStream)m_tcpClient.GetStream()).Close();
+                    }
                     m_tcpClient.Close();
                     m_tcpClient        = null;
 
@@ -427,7 +437,9 @@ public class ActionServerBot {
 			var action = PlayingMainLoop();
 			do {
 				if (StopCommunications) {
-					((NetworkStream)m_tcpClient.GetStream()).Close();
+					if (m_tcpClient.Connected) {
+						((NetworkStream)m_tcpClient.GetStream()).Close();
+					}
 					m_tcpClient.Close();
 					m_tcpClient        = null;
 
@@ -441,7 +453,9 @@ public class ActionServerBot {
 		}
 
 		try {
-			((NetworkStream)m_tcpClient.GetStream()).Close();
+			if (m_tcpClient.Connected) {
+				((NetworkStream)m_tcpClient.GetStream()).Close();
+			}
 			m_tcpClient.Close();
 		}
 		finally {

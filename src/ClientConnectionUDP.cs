@@ -58,10 +58,15 @@ public class ClientConnectionUDP : ConnectionUDP {                  // Client si
                 // IMPORTANT!!!
                 // UDP maximum packet size = 512 bytes!
                 // http://stackoverflow.com/questions/1098897/what-is-the-largest-safe-udp-packet-size-on-the-internet
-                byte[] receivedBytes  = m_udpClient.EndReceive(m_listenerAsyncResult, ref clientEndPoint);
-                // The next receive is started before the data is parsed, so a malformed datagram
-                // still leaves a receive pending.
-                m_listenerAsyncResult = m_udpClient.BeginReceive(null, null);
+                byte[] receivedBytes;
+                try {
+                    receivedBytes  = m_udpClient.EndReceive(m_listenerAsyncResult, ref clientEndPoint);
+                }
+                finally {
+                    // The next receive is started before the data is parsed, even when this one
+                    // failed, so a failed receive or a malformed datagram still leaves one pending.
+                    m_listenerAsyncResult = m_udpClient.BeginReceive(null, null);
+                }
                 
                 string strReceivedData = Encoding.ASCII.GetString(receivedBytes);
                 MessageUDP messageUdp  = new MessageUDP(strReceivedData);

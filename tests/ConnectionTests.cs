@@ -2,6 +2,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // The scene, the servers' ports and ActionServer's state are shared: one test at a time.
@@ -30,6 +32,33 @@ public class ConnectionTests {
         }
         Assert.False(new MessageUDP("no head").IsValid());
         Assert.False(new MessageUDP("client1:id under 8 chars").IsValid());
+    }
+
+    [Fact]
+    public void ClientConnectionUDPReceivesAgainAfterAFailedReceive() {
+        int nPort;
+        using (var closed = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) {
+            nPort = ((IPEndPoint)closed.Client.LocalEndPoint).Port;
+        }
+        var peerEndPoint = new IPEndPoint(IPAddress.Loopback, nPort);
+        using (var udpClient = new UdpClient()) {
+            udpClient.Connect(peerEndPoint);
+            var connection = new ClientConnectionUDP("client01", udpClient, peerEndPoint);
+            // Nobody listens yet: the port is refused and the pending receive ends in an error.
+            connection.WriteLine("Hello");
+            Assert.Equal("", connection.BlockToReadLine(500));
+
+            using (var peer = new UdpClient(peerEndPoint)) {
+                var clientEndPoint = (IPEndPoint)udpClient.Client.LocalEndPoint;
+                peer.Send(Encoding.ASCII.GetBytes("client01:One"), 12, clientEndPoint);
+                peer.Send(Encoding.ASCII.GetBytes("client01:Two"), 12, clientEndPoint);
+                Thread.Sleep(200);
+                var read = Task.Run(() => connection.BlockToReadLine(1000) + connection.BlockToReadLine(1000));
+                Assert.True(read.Wait(5000));
+                Assert.Equal("OneTwo", read.Result);
+            }
+            connection.Disconnect();
+        }
     }
 
     [Fact]
