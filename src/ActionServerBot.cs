@@ -390,7 +390,7 @@ public class ActionServerBot {
 				if (StopCommunications) {
 					// A dropped connection has no stream to close; Close below releases the socket.
 					if (m_tcpClient.Connected) {
-						((NetworkStream)m_tcpClient.GetStream()).Close();
+						m_tcpClient.GetStream().Close();
 					}
 					m_tcpClient.Close();
 					m_tcpClient        = null;
@@ -419,7 +419,7 @@ public class ActionServerBot {
 
                 if (StopCommunications) {
                     if (m_tcpClient.Connected) {
-                        ((NetworkStream)m_tcpClient.GetStream()).Close();
+                        m_tcpClient.GetStream().Close();
                     }
                     m_tcpClient.Close();
                     m_tcpClient        = null;
@@ -438,7 +438,7 @@ public class ActionServerBot {
 			do {
 				if (StopCommunications) {
 					if (m_tcpClient.Connected) {
-						((NetworkStream)m_tcpClient.GetStream()).Close();
+						m_tcpClient.GetStream().Close();
 					}
 					m_tcpClient.Close();
 					m_tcpClient        = null;
@@ -454,7 +454,7 @@ public class ActionServerBot {
 
 		try {
 			if (m_tcpClient.Connected) {
-				((NetworkStream)m_tcpClient.GetStream()).Close();
+				m_tcpClient.GetStream().Close();
 			}
 			m_tcpClient.Close();
 		}
