@@ -82,8 +82,7 @@ public class ActionServer {
     /// LockCancel from the server.
     /// </summary>
     public bool IsCancelEnabled() {
-        bool bResult = (DateTime.Now - m_timeWhenCancelWasDisabled).TotalSeconds > Global.Consts.ActionServer.LockCancelDuration;
-        return bResult;
+        return (DateTime.Now - m_timeWhenCancelWasDisabled).TotalSeconds > Global.Consts.ActionServer.LockCancelDuration;
     }
 
     /// <summary>
@@ -229,8 +228,7 @@ public class ActionServer {
     }
 
     protected void CreateConnectionToServerViaTCP(MainServerCommunications.ActionServerInfo actionServerInfo) {
-        TcpClient tcpClient = null;
-        tcpClient = TryConnectingToServerViaTCP(actionServerInfo.PublicIP);
+        TcpClient tcpClient = TryConnectingToServerViaTCP(actionServerInfo.PublicIP);
         if (tcpClient != null && tcpClient.Connected) {
             m_connection = new ConnectionTCP(tcpClient);
         }
@@ -372,8 +370,7 @@ public class ActionServer {
 
     public bool IsConnectedToServer() {
         try {
-            bool result = m_connection != null && m_connection.State == Connection.EState.Connected;
-            return result;
+            return m_connection != null && m_connection.State == Connection.EState.Connected;
         }
         catch {
             return false;
@@ -382,8 +379,7 @@ public class ActionServer {
 
     public bool IsReconnectingToServer() {
         try {
-            bool result = m_connection != null && m_connection.State == Connection.EState.Reconnecting;
-            return result;
+            return m_connection != null && m_connection.State == Connection.EState.Reconnecting;
         }
         catch {
             return false;

@@ -92,8 +92,7 @@ public class ClientConnectionUDP : ConnectionUDP {                  // Client si
         try {
             lock (m_lockConnection) {
                 if (m_udpClient != null) {
-                    bool result = m_udpClient.Available > 0;
-                    return result;
+                    return m_udpClient.Available > 0;
                 }
             }
         }

@@ -45,8 +45,7 @@ public abstract class Connection {
     }
 
     public float GetSecondsSinceConnection() {
-        float fSeconds = (float)(DateTime.UtcNow - m_timeOfConnection).TotalSeconds;
-        return fSeconds;
+        return (float)(DateTime.UtcNow - m_timeOfConnection).TotalSeconds;
     }
 
     public abstract string GetUniqueConnectionName();
