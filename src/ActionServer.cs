@@ -61,7 +61,7 @@ public class ActionServer {
     /// <summary>
     /// Starts at tick zero, so cancel counts as enabled until the server sends a first LockCancel.
     /// </summary>
-    protected DateTime           m_timeWhenCancelWasDisabled = new DateTime(0L);
+    protected DateTime           m_timeWhenCancelWasDisabled = DateTime.MinValue;
 
     protected bool               m_bStopCommunications   = true;
     public   bool               StopCommunications {

@@ -49,7 +49,7 @@ public class ActionServerBot {
         set { m_bPlaying = value; }
     }
 
-    protected DateTime        m_timeWhenCancelWasDisabled = new DateTime(0L);
+    protected DateTime        m_timeWhenCancelWasDisabled = DateTime.MinValue;
 
     protected DateTime        m_timeGameplayStarted;
     protected DateTime        m_timeOfLastPing;
